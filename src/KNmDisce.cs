@@ -1,0 +1,578 @@
+using System;
+using System.Runtime.InteropServices;
+using KactusDiscovery;
+
+namespace KNmDisceBD
+{
+    [ComVisibleAttribute(true)]
+    [ClassInterface(ClassInterfaceType.AutoDual)]
+    [Guid("D9D088A6-3E32-4CAB-84B3-E243550845AC")]
+    [ProgId("KNmDisceBD.KNmDisce")]
+    public class KNmDisce : IKNmDisce, Midas.IAppServer, IDisposable
+    {
+        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private ServiceReference.IAppServerWcf com;
+        private object g_data_in, g_data_out;
+        private string g_Txterror;
+        private string g_valueA, g_valueB;
+
+        public KNmDisce()
+        {
+        }
+
+        #region IAppServer Members
+        /// <summary>
+        /// A communication failure or timeout triggers one reconnect and login, then the call is
+        /// repeated. A second failure is not caught and reaches COM unchanged. A null result
+        /// becomes DBNull because the COM caller expects a variant.
+        /// </summary>
+        public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
+        {
+            try
+            {
+                object vararray = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (vararray == null)
+                    return System.DBNull.Value;
+                return vararray;
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException)
+            {
+                // The retry resends the same Delta. If the first call reached the server before
+                // the connection dropped, the updates can be applied twice.
+                InicializaServer();
+                object vararray = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (vararray == null)
+                    return System.DBNull.Value;
+                return vararray;
+            }
+            catch (System.TimeoutException)
+            {
+                InicializaServer();
+                object vararray = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                if (vararray == null)
+                    return System.DBNull.Value;
+                return vararray;
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData)
+        {
+            // The remote AS_GetRecords rejects a null command text, so null is sent as an empty
+            // string.
+            if (CommandText == null) { CommandText = ""; }
+            // A DBNull parameter set from the client becomes an empty string and is then wrapped
+            // below as a one-element array.
+            if (Params == System.DBNull.Value) { Params = ""; }
+
+            object[] varParams;
+            // The service contract takes object[]; any scalar value is wrapped as a single element
+            // so the call can still be made.
+            if (Params is object[] && ((Params is System.DBNull) != true))
+                varParams = (object[])Params;
+            else
+            {
+                varParams = new object[1];
+                varParams[0] = Params;
+            }
+
+            try
+            {
+                System.Object varData = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref varParams, ref OwnerData);
+                // Params is cleared after the call, so the caller never sees parameters returned
+                // by the service through this argument.
+                Params = "";
+                return varData;
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException)
+            {
+                InicializaServer();
+                System.Object varData = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref varParams, ref OwnerData);
+                Params = "";
+                return varData;
+            }
+            catch (System.TimeoutException)
+            {
+                InicializaServer();
+                System.Object varData = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref varParams, ref OwnerData);
+                Params = "";
+                return varData;
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// A DBNull argument is sent as a one-element array holding an empty string. Any other
+        /// non-array value fails the cast and surfaces as a generic COM error.
+        /// </summary>
+        public object AS_DataRequest(string ProviderName, object Data)
+        {
+            object[] varData;
+            if ((Data is System.DBNull) != true)
+            {  
+                varData = (object[])Data; 
+            }
+            else
+            {
+                varData = new object[1];
+                varData[0] = "";
+            }
+
+            try
+            {
+                return com.AS_DataRequest(ProviderName, varData);
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_DataRequest(ProviderName, varData);
+            }
+
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public object AS_GetProviderNames()
+        {
+            try
+            {
+                return com.AS_GetProviderNames();
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_GetProviderNames();
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public object AS_GetParams(string ProviderName, ref object OwnerData)
+        {
+            try
+            {
+                return com.AS_GetParams(ProviderName, ref OwnerData);
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_GetParams(ProviderName, ref OwnerData);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
+        {
+            try
+            {
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException)
+            {
+                InicializaServer();
+                return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Nothing here is retried after a reconnect. A communication failure becomes a COM error
+        /// with the raw transport message.
+        /// </summary>
+        public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
+        {
+            try
+            {
+                com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+        #endregion
+
+
+        /// <summary>
+        /// Rebuilds the channel from the last Set_Appserver values and logs in again with the last
+        /// ProgramLogin input. The channel is session-based, so a new channel has no login until
+        /// ProgramLogin runs again. If Set_Appserver or ProgramLogin has never run, the stored
+        /// values are null.
+        /// </summary>
+        private void InicializaServer()
+        {
+            //1) Re-instanciar el ChannelFactory
+            Set_Appserver(g_valueA, g_valueB);
+            //2) Dar login
+            int lInt_Error = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
+            // Only a return of 1 is treated as a failed login. A dropped connection during the
+            // login itself makes ProgramLogin return 0, so the retry then runs on an
+            // unauthenticated channel.
+            if (lInt_Error == 1)
+                throw new System.Runtime.InteropServices.COMException(g_Txterror);
+        }
+
+        /// <summary>
+        /// Stores both values so InicializaServer can rebuild the channel with the same settings
+        /// after a connection drop.
+        /// </summary>
+        public void Set_Appserver(string valueA, string valueB)
+        {
+            g_valueA = valueA;
+            g_valueB = valueB;
+            // This replaces the channel without closing the old one. A faulted channel left behind
+            // here is never aborted.
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServerWcf>(valueA, valueB).Channel;
+        }
+
+        private void OnChannelFaulted(object sender, EventArgs e)
+        {
+        }
+
+        #region IDisposable Members
+        /// <summary>
+        /// A faulted channel must be aborted, because Close on a faulted WCF channel throws.
+        /// </summary>
+        public void Dispose()
+        {
+            if (com != null) {
+                System.ServiceModel.IClientChannel channel = (System.ServiceModel.IClientChannel)com;
+                if (channel.State == System.ServiceModel.CommunicationState.Faulted)
+                {
+                    channel.Abort();
+                }
+                else
+                {
+                    channel.Close();
+                }
+            }
+        }
+        #endregion
+
+        #region IKNmDisce Members
+        /// <summary>
+        /// Keeps the login input so InicializaServer can log in again after a reconnect. A
+        /// communication failure or timeout does not throw: it returns 0 with the error text in
+        /// p_txtError and 0 in p_data_out. Callers must check p_txtError as well as the return
+        /// value.
+        /// </summary>
+        public int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError)
+        {
+            try
+            {
+                // Stored before the cast, so a non-array input is still stored even though the
+                // cast fails.
+                g_data_in = p_data_in;
+                object[] arrIn = (object[])p_data_in;
+                object[] arrOut;
+                int intOut = com.ProgramLogin(arrIn, out arrOut, out p_txtError);
+                p_data_out = arrOut;
+                return intOut;
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException ex)
+            {
+                p_data_out = 0;
+                p_txtError = ex.Message;
+                return 0;
+            }
+            catch (System.TimeoutException ex)
+            {
+                p_data_out = 0;
+                p_txtError = ex.Message;
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// A communication failure or timeout is reported to the client as the session-expired
+        /// message. No reconnect is attempted.
+        /// </summary>
+        public int Generic(object pDataIN, out object pDataOUT)
+        {
+            object[] arrAux;
+            // DBNull becomes a one-element array holding an empty string. Any other non-array
+            // value fails the cast before the try block, so it reaches COM as an
+            // InvalidCastException.
+            if (pDataIN is System.DBNull)
+            {
+                arrAux = new object[1];
+                arrAux[0] = "";
+            }
+            else
+            {
+                arrAux = (object[])pDataIN;
+            }
+            try
+            {
+                object[] arrDataOUT;
+                int intOut = com.Generic(arrAux, out arrDataOUT);
+                pDataOUT = arrDataOUT;
+                return intOut;
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
+            }
+        }
+
+        public System.DateTime BuscarFechaServidor()
+        {
+            try
+            {
+                System.DateTime datOUT = com.BuscarFechaServidor();
+                return datOUT;
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public void ActualizarSalidas(string pStCodProg)
+        {
+            try
+            {
+                com.ActualizarSalidas(pStCodProg);
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public void BuscarPathProgramaArreglo(object pArrPrograma, string pStParams, string pStTipUsua, string pStCodUsua, out object pDataOUT)
+        {
+            try
+            {
+                object[] arrNominas = (object[])pArrPrograma;
+                object[] arrOut;
+                com.BuscarPathProgramaArreglo(arrNominas, pStParams, pStTipUsua, pStCodUsua, out arrOut);
+                pDataOUT = arrOut;
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public int GenerarRMT(object pDataIN)
+        {
+            try
+            {
+                object[] arrData = (object[])pDataIN;
+                int intError = com.GenerarRMT(arrData);
+                return intError;
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        public void AsignaEmpresa(object pDataIN)
+        {
+            try
+            {
+                object[] arrData = (object[])pDataIN;
+                com.AsignaEmpresa(arrData);
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (System.TimeoutException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// One reconnect and retry on a communication failure or timeout. The statement may already
+        /// have run on the server before the connection dropped, so it can run twice.
+        /// </summary>
+        public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
+        {
+            try
+            {
+                object[] arrData = (object[])pDataIN;
+                object[] arrOut;
+                int intError = com.EjecutarSQL(arrData, out arrOut, out pStError);
+                pDataOUT = arrOut;
+                return intError;
+            }
+            catch (System.ServiceModel.FaultException ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.Message);
+            }
+            catch (System.ServiceModel.CommunicationException)
+            {
+                InicializaServer();
+                // The cast is repeated because the locals from the try block are out of scope in
+                // the catch block.
+                object[] arrData = (object[])pDataIN;
+                object[] arrOut;
+                int intError = com.EjecutarSQL(arrData, out arrOut, out pStError);
+                pDataOUT = arrOut;
+                return intError;
+            }
+            catch (System.TimeoutException)
+            {
+                InicializaServer();
+                object[] arrData = (object[])pDataIN;
+                object[] arrOut;
+                int intError = com.EjecutarSQL(arrData, out arrOut, out pStError);
+                pDataOUT = arrOut;
+                return intError;
+            }
+            catch (Exception ex)
+            {
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
+            }
+        }
+        #endregion
+    }
+}
