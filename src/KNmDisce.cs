@@ -22,9 +22,9 @@ namespace KNmDisceBD
 
         #region IAppServer Members
         /// <summary>
-        /// A communication failure or timeout triggers one reconnect and login, then the call is
-        /// repeated. A second failure is not caught and reaches COM unchanged. A null result
-        /// becomes DBNull because the COM caller expects a variant.
+        /// A communication failure or timeout triggers one reconnect and login, and the call is
+        /// reported as failed: the Delta may already have reached the server, so it is not resent.
+        /// A null result becomes DBNull because the COM caller expects a variant.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -39,23 +39,15 @@ namespace KNmDisceBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException)
+            catch (System.ServiceModel.CommunicationException ex)
             {
-                // The retry resends the same Delta. If the first call reached the server before
-                // the connection dropped, the updates can be applied twice.
                 InicializaServer();
-                object vararray = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (vararray == null)
-                    return System.DBNull.Value;
-                return vararray;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException ex)
             {
                 InicializaServer();
-                object vararray = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (vararray == null)
-                    return System.DBNull.Value;
-                return vararray;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -273,10 +265,8 @@ namespace KNmDisceBD
             Set_Appserver(g_valueA, g_valueB);
             //2) Dar login
             int lInt_Error = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
-            // Only a return of 1 is treated as a failed login. A dropped connection during the
-            // login itself makes ProgramLogin return 0, so the retry then runs on an
-            // unauthenticated channel.
-            if (lInt_Error == 1)
+            // A dropped connection during the login returns 0 with the error text in g_Txterror.
+            if (lInt_Error == 1 || !string.IsNullOrEmpty(g_Txterror))
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
         }
 
@@ -288,8 +278,9 @@ namespace KNmDisceBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // This replaces the channel without closing the old one. A faulted channel left behind
-            // here is never aborted.
+            // The channel being replaced is aborted, as it may be faulted or its connection lost.
+            if (com != null)
+                ((System.ServiceModel.IClientChannel)com).Abort();
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IAppServerWcf>(valueA, valueB).Channel;
         }
 
@@ -531,8 +522,8 @@ namespace KNmDisceBD
         }
 
         /// <summary>
-        /// One reconnect and retry on a communication failure or timeout. The statement may already
-        /// have run on the server before the connection dropped, so it can run twice.
+        /// One reconnect and login on a communication failure or timeout, and the call is reported
+        /// as failed: the statement may already have run on the server, so it is not resent.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -548,25 +539,15 @@ namespace KNmDisceBD
             {
                 throw new System.Runtime.InteropServices.COMException(ex.Message);
             }
-            catch (System.ServiceModel.CommunicationException)
+            catch (System.ServiceModel.CommunicationException ex)
             {
                 InicializaServer();
-                // The cast is repeated because the locals from the try block are out of scope in
-                // the catch block.
-                object[] arrData = (object[])pDataIN;
-                object[] arrOut;
-                int intError = com.EjecutarSQL(arrData, out arrOut, out pStError);
-                pDataOUT = arrOut;
-                return intError;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException ex)
             {
                 InicializaServer();
-                object[] arrData = (object[])pDataIN;
-                object[] arrOut;
-                int intError = com.EjecutarSQL(arrData, out arrOut, out pStError);
-                pDataOUT = arrOut;
-                return intError;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Text.RegularExpressions;
 using AppServerStandIn;
 using KNmDisceBD;
 using Xunit;
@@ -16,7 +17,23 @@ namespace KNmDisceBD.Tests
     /// </summary>
     public class KNmDisceTests : IDisposable
     {
-        private readonly StringWriter servidor = new StringWriter();
+        /// <summary>Con Cortar puesto, corta la conexion una vez que el servidor recibio esa llamada.</summary>
+        private class Salida : StringWriter
+        {
+            public string Cortar;
+
+            public override void WriteLine(string value)
+            {
+                base.WriteLine(value);
+                if (Cortar != null && value.StartsWith(Cortar))
+                {
+                    Cortar = null;
+                    OperationContext.Current.Channel.Abort();
+                }
+            }
+        }
+
+        private readonly Salida servidor = new Salida();
         private readonly int puerto = PuertoLibre();
         private ServiceHost host;
         private readonly KNmDisce kn = new KNmDisce();
@@ -188,19 +205,31 @@ namespace KNmDisceBD.Tests
         }
 
         [Fact]
-        public void Conexion_perdida_reconecta_con_el_ultimo_login_y_repite()
+        public void Conexion_perdida_reconecta_con_el_ultimo_login_y_solo_repite_las_lecturas()
         {
             Login("ana");
             ReiniciarServidor();
             object dataOut, owner = null, parametros = "P1";
             string error;
-            int recs;
-            Assert.Equal(0, kn.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
-            Assert.Contains("ProgramLogin([\"ana\", \"clave\"])\nEjecutarSQL([\"SELECT 1\"]) [ana]", servidor.ToString().Replace("\r", ""));
-            ReiniciarServidor();
-            servidor.GetStringBuilder().Clear();
+            int recs, errores;
             kn.AS_GetRecords("dsp", -1, out recs, 0, "SELECT 1", ref parametros, ref owner);
             Assert.Contains("ProgramLogin([\"ana\", \"clave\"])\nAS_GetRecords(", servidor.ToString().Replace("\r", ""));
+
+            // Si la conexion cae despues de que el servidor recibio la sentencia o el Delta, no se reenvian.
+            servidor.Cortar = "EjecutarSQL(";
+            COMException ex = Assert.Throws<COMException>(() => kn.EjecutarSQL(new object[] { "INSERT 1" }, out dataOut, out error));
+            Assert.Contains("El tiempo de inactividad ha sido superado", ex.Message);
+            servidor.Cortar = "AS_ApplyUpdates(";
+            Assert.Throws<COMException>(() => kn.AS_ApplyUpdates("dsp", new byte[] { 1 }, -1, out errores, ref owner));
+            Assert.Single(Regex.Matches(servidor.ToString(), "EjecutarSQL\\(\\[\"INSERT 1"));
+            Assert.Single(Regex.Matches(servidor.ToString(), "AS_ApplyUpdates\\("));
+            // Ya reconectado y con login, la siguiente llamada funciona.
+            Assert.Equal(0, kn.EjecutarSQL(new object[] { "SELECT 1" }, out dataOut, out error));
+
+            // Si la conexion cae durante el login de la reconexion, la llamada no se repite sin login.
+            ReiniciarServidor();
+            servidor.Cortar = "ProgramLogin(";
+            Assert.Throws<COMException>(() => kn.AS_GetRecords("dsp", -1, out recs, 0, "SELECT 1", ref parametros, ref owner));
         }
 
         [Fact]
