@@ -322,9 +322,8 @@ namespace KNmDisceBD
                 // Stored before the cast, so a non-array input is still stored even though the
                 // cast fails.
                 g_data_in = p_data_in;
-                object[] arrIn = (object[])p_data_in;
                 object[] arrOut;
-                int intOut = com.ProgramLogin(arrIn, out arrOut, out p_txtError);
+                int intOut = com.ProgramLogin((object[])p_data_in, out arrOut, out p_txtError);
                 p_data_out = arrOut;
                 return intOut;
             }
@@ -398,8 +397,7 @@ namespace KNmDisceBD
         {
             try
             {
-                System.DateTime datOUT = com.BuscarFechaServidor();
-                return datOUT;
+                return com.BuscarFechaServidor();
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -447,9 +445,8 @@ namespace KNmDisceBD
         {
             try
             {
-                object[] arrNominas = (object[])pArrPrograma;
                 object[] arrOut;
-                com.BuscarPathProgramaArreglo(arrNominas, pStParams, pStTipUsua, pStCodUsua, out arrOut);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out arrOut);
                 pDataOUT = arrOut;
             }
             catch (System.ServiceModel.FaultException ex)
@@ -474,9 +471,7 @@ namespace KNmDisceBD
         {
             try
             {
-                object[] arrData = (object[])pDataIN;
-                int intError = com.GenerarRMT(arrData);
-                return intError;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -500,8 +495,7 @@ namespace KNmDisceBD
         {
             try
             {
-                object[] arrData = (object[])pDataIN;
-                com.AsignaEmpresa(arrData);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -529,9 +523,8 @@ namespace KNmDisceBD
         {
             try
             {
-                object[] arrData = (object[])pDataIN;
                 object[] arrOut;
-                int intError = com.EjecutarSQL(arrData, out arrOut, out pStError);
+                int intError = com.EjecutarSQL((object[])pDataIN, out arrOut, out pStError);
                 pDataOUT = arrOut;
                 return intError;
             }
