@@ -67,7 +67,7 @@ namespace KNmDisceBD
             object[] varParams;
             // The service contract takes object[]; any scalar value is wrapped as a single element
             // so the call can still be made.
-            if (Params is object[] && ((Params is System.DBNull) != true))
+            if (Params is object[])
                 varParams = (object[])Params;
             else
             {
